@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
-class UpdateForm:Form{const string Endpoint="https://renmetra.example/static/client-updates/v2/";readonly string root=AppDomain.CurrentDomain.BaseDirectory;
+class UpdateForm:Form{static readonly string Endpoint=Environment.GetEnvironmentVariable("UPDATE_ENDPOINT")??"https://renmetra.example/static/client-updates/v2/";readonly string root=AppDomain.CurrentDomain.BaseDirectory;
 string State{get{return Path.Combine(root,".renmetra-update");}}string Journal{get{return Path.Combine(State,"pending.json");}}
 readonly Label status=new Label{Left=24,Top=24,Width=500,Height=70};readonly ProgressBar progress=new ProgressBar{Left=24,Top=102,Width=490,Height=20};
 readonly Button action=new Button{Left=300,Top=140,Width=130,Height=32,Text="Kiểm tra lại"};readonly Button cancel=new Button{Left=440,Top=140,Width=75,Height=32,Text="Đóng"};
@@ -64,7 +64,7 @@ async Task Check(){SetBusy(true);ready=false;release=null;Say("Đang kiểm tra 
 try{await Task.Run(()=>{
 // The signature covers the raw manifest bytes exactly as downloaded, so verification happens
 // before parsing. The tick query string makes each request a distinct URL.
-Recover();var u="https://renmetra.example/static/client-updates/v2/manifest.json?t="+DateTime.UtcNow.Ticks;byte[] raw=Fetch(u,32*1024*1024);byte[] sig=Fetch("https://renmetra.example/static/client-updates/v2/manifest.sig?t="+DateTime.UtcNow.Ticks,8192);using(RSACryptoServiceProvider rsa=new RSACryptoServiceProvider()){rsa.PersistKeyInCsp=false;using(var k=new StreamReader(typeof(UpdateForm).Assembly.GetManifestResourceStream("public-key.xml"))){rsa.FromXmlString(k.ReadToEnd());}if(!rsa.VerifyData(raw,CryptoConfig.MapNameToOID("SHA256"),sig))throw new Exception("Chữ ký bản cập nhật không hợp lệ.");}Release r=json.Deserialize<Release>(Encoding.UTF8.GetString(raw));
+Recover();var u=Endpoint+"manifest.json?t="+DateTime.UtcNow.Ticks;byte[] raw=Fetch(u,32*1024*1024);byte[] sig=Fetch(Endpoint+"manifest.sig?t="+DateTime.UtcNow.Ticks,8192);using(RSACryptoServiceProvider rsa=new RSACryptoServiceProvider()){rsa.PersistKeyInCsp=false;using(var k=new StreamReader(typeof(UpdateForm).Assembly.GetManifestResourceStream("public-key.xml"))){rsa.FromXmlString(k.ReadToEnd());}if(!rsa.VerifyData(raw,CryptoConfig.MapNameToOID("SHA256"),sig))throw new Exception("Chữ ký bản cập nhật không hợp lệ.");}Release r=json.Deserialize<Release>(Encoding.UTF8.GetString(raw));
 if(r==null||r.schema!=1||string.IsNullOrWhiteSpace(r.version)||r.files==null||r.files.Length==0||r.files.Length>100000)throw new Exception("Danh sách cập nhật không hợp lệ.");
 var all=new HashSet<string>(StringComparer.OrdinalIgnoreCase);changes=new List<Entry>();
 // Paths are deduplicated case-insensitively to match Windows. A file counts as changed when it is
@@ -89,7 +89,7 @@ Directory.CreateDirectory(State);int done=0;
 foreach(var e in changes){Say("Đang tải "+(++done)+"/"+changes.Count+": "+e.path);string p=Path.Combine(State,e.sha256+".download");
 // Downloads are named by content hash, so a file that was already fully fetched on an earlier
 // attempt is reused instead of downloaded again.
-if(!File.Exists(p)||new FileInfo(p).Length!=e.size||Hash(p)!=e.sha256)DownloadFile("https://renmetra.example/static/client-updates/v2/files/"+e.sha256,p,e.size);
+if(!File.Exists(p)||new FileInfo(p).Length!=e.size||Hash(p)!=e.sha256)DownloadFile(Endpoint+"files/"+e.sha256,p,e.size);
 // The download is re-verified even right after a fresh fetch, because DownloadFile checks only the
 // byte count, not the hash.
 if(new FileInfo(p).Length!=e.size||Hash(p)!=e.sha256)throw new Exception("File tải về không toàn vẹn: "+e.path);Percent(done*80/changes.Count);}
