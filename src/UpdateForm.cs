@@ -55,7 +55,7 @@ byte[] Fetch(string url,int max){var r=(HttpWebRequest)WebRequest.Create(url);r.
 /// </summary>
 void DownloadFile(string url,string destination,long expected){var r=(HttpWebRequest)WebRequest.Create(url);r.Timeout=30000;r.ReadWriteTimeout=60000;r.AllowAutoRedirect=false;using(var resp=(HttpWebResponse)r.GetResponse())using(var st=resp.GetResponseStream())using(var output=new FileStream(destination,FileMode.Create,FileAccess.Write,FileShare.None)){if(resp.StatusCode!=HttpStatusCode.OK)throw new Exception("Máy chủ cập nhật chưa sẵn sàng.");var b=new byte[1024*1024];long total=0;int n;while((n=st.Read(b,0,b.Length))>0){total+=n;if(total>expected)throw new Exception("Kích thước file không hợp lệ.");output.Write(b,0,n);}if(total!=expected)throw new Exception("Tải file chưa hoàn tất. Hãy thử lại.");}}
 /// <summary>
-/// Runs before every check. A journal left by an interrupted install means game files may be mixed,
+/// Runs before every check and install. A journal left by an interrupted install means game files may be mixed,
 /// so it is replayed. A true value restores the backup copy; a false value deletes the file the
 /// update added. The journal is removed only after every entry succeeds.
 /// </summary>
@@ -84,7 +84,7 @@ void Ready(){if(updateOnly){Launch();return;}
 ready=true;Say("Đã cập nhật phiên bản "+release.version+".\nBạn có thể vào game.");action.Text="Vào game";}
 async Task Install(){if(CoreRunning()){Say("Hãy thoát các cửa sổ game trước khi cập nhật, rồi bấm thử lại.");return;}SetBusy(true);
 try{await Task.Run(()=>{
-Directory.CreateDirectory(State);int done=0;
+Directory.CreateDirectory(State);Recover();int done=0;
 // Download progress fills 0–80% of the bar; the final 100 is set only after installation.
 foreach(var e in changes){Say("Đang tải "+(++done)+"/"+changes.Count+": "+e.path);string p=Path.Combine(State,e.sha256+".download");
 // Downloads are named by content hash, so a file that was already fully fetched on an earlier
@@ -112,7 +112,7 @@ void Launch(){if(updateOnly){File.WriteAllText(Path.Combine(State,"install-resul
 // Each argument except --check-only is passed on to the game in quotes, with embedded quotes
 // backslash-escaped.
 try{Process.Start(new ProcessStartInfo(Path.Combine(root,"game.exe")){WorkingDirectory=root,Arguments=string.Join(" ",Environment.GetCommandLineArgs().Skip(1).Where(a=>a!="--check-only").Select(a=>"\""+a.Replace("\"","\\\"")+"\"")),UseShellExecute=false});Close();}
-catch(Exception e){Say("Không mở được game: "+e.Message);release=null;action.Text="Kiểm tra lại";}}
+catch(Exception e){Say("Không mở được game: "+e.Message);release=null;ready=false;action.Text="Kiểm tra lại";}}
 
 [STAThread]static void Main(string[] args){
 ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
