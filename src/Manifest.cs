@@ -1,7 +1,3 @@
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-
 /// <summary>
 /// One file in the manifest, compared against the local copy by hash and size.
 /// </summary>
