@@ -124,7 +124,7 @@ if(Directory.Exists(autopkRoot)){
     if((File.GetAttributes(autopkRoot)&FileAttributes.ReparsePoint)!=0||(Directory.Exists(config)&&(File.GetAttributes(config)&FileAttributes.ReparsePoint)!=0))throw new IOException("Thư mục AutoPK là liên kết.");
     Directory.CreateDirectory(config);
 }
-}catch(Exception p){MessageBox.Show("Không tạo được thư mục cấu hình AutoPK: "+p.Message,"Tình Kiếm");return;}
+}catch(Exception e){MessageBox.Show("Không tạo được thư mục cấu hình AutoPK: "+e.Message,"Tình Kiếm");return;}
 Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,".renmetra-update"));
 // An exclusive handle on the lock file keeps a second updater from running at the same time. The
 // handle is held for the whole life of the form.
