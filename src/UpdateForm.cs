@@ -55,9 +55,9 @@ byte[] Fetch(string url,int max){var r=(HttpWebRequest)WebRequest.Create(url);r.
 /// </summary>
 void DownloadFile(string url,string destination,long expected){var r=(HttpWebRequest)WebRequest.Create(url);r.Timeout=30000;r.ReadWriteTimeout=60000;r.AllowAutoRedirect=false;using(var resp=(HttpWebResponse)r.GetResponse())using(var st=resp.GetResponseStream())using(var output=new FileStream(destination,FileMode.Create,FileAccess.Write,FileShare.None)){if(resp.StatusCode!=HttpStatusCode.OK)throw new Exception("Máy chủ cập nhật chưa sẵn sàng.");var b=new byte[1024*1024];long total=0;int n;while((n=st.Read(b,0,b.Length))>0){total+=n;if(total>expected)throw new Exception("Kích thước file không hợp lệ.");output.Write(b,0,n);}if(total!=expected)throw new Exception("Tải file chưa hoàn tất. Hãy thử lại.");}}
 /// <summary>
-/// Runs before every check and install. A journal left by an interrupted install means game files may be mixed,
-/// so it is replayed. A true value restores the backup copy; a false value deletes the file the
-/// update added. The journal is removed only after every entry succeeds.
+/// Runs before every check and install. A journal left by an interrupted install means game files
+/// may be mixed, so it is replayed. A true value restores the backup copy; a false value deletes
+/// the file the update added. The journal is removed only after every entry succeeds.
 /// </summary>
 void Recover(){if(!File.Exists(Journal))return;if(CoreRunning())throw new Exception("Hãy thoát game để khôi phục bản cập nhật chưa hoàn tất.");var lastState=json.Deserialize<Dictionary<string,bool>>(File.ReadAllText(Journal));foreach(var q in lastState){var t=Target(q.Key);var src=Path.Combine(State,"backup",q.Key.Replace('/',Path.DirectorySeparatorChar));if(q.Value){if(!File.Exists(src))throw new Exception("Thiếu bản khôi phục: "+q.Key);Directory.CreateDirectory(Path.GetDirectoryName(t));File.Copy(src,t,true);}else if(File.Exists(t))File.Delete(t);}File.Delete(Journal);}
 async Task Check(){SetBusy(true);ready=false;release=null;Say("Đang kiểm tra phiên bản…");
